@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -22,6 +23,9 @@ namespace Bloomberg.GtkComponentBrowser.Tests
 
         private static readonly bdemSchema Schema = new bdemSchema(new StreamReader(Control.GetManifestResourceStream("Bloomberg.GtkComponentBrowser.GtkCatalogSchema.xsd")).ReadToEnd());
 
+        /// <summary>The string literals of the control's code: the names that it asks for.</summary>
+        private static readonly HashSet<string> Literals = ReadLiterals();
+
         [Fact]
         public void EveryResourceThatTheCodeAsksForIsEmbedded()
         {
@@ -32,14 +36,7 @@ namespace Bloomberg.GtkComponentBrowser.Tests
                 "Bloomberg.GtkComponentBrowser.Resources.loading_icon.png",
                 "Bloomberg.GtkComponentBrowser.Resources.notavail.png",
             };
-            using PEReader pe = new PEReader(File.OpenRead(ControlPath));
-            MetadataReader metadata = pe.GetMetadataReader();
-            var asked = new System.Collections.Generic.List<string>();
-            for (UserStringHandle h = MetadataTokens.UserStringHandle(1); !h.IsNil; h = metadata.GetNextHandle(h))
-            {
-                asked.Add(metadata.GetUserString(h));
-            }
-            Assert.Equal(expected, asked.Where(s => s.EndsWith(".png") || s.EndsWith(".xsd")).Order());
+            Assert.Equal(expected, Literals.Where(s => s.EndsWith(".png") || s.EndsWith(".xsd")).Order());
 
             foreach (string name in expected)
             {
@@ -82,6 +79,9 @@ namespace Bloomberg.GtkComponentBrowser.Tests
 
             bcemAggregate permutation = Decode("<setOrdering><idPermutation>2</idPermutation><idPermutation>1</idPermutation></setOrdering>").selection.field("idPermutation");
             Assert.Equal((2, 2, 1), (permutation.length, permutation[0].asInt(), permutation[1].asInt()));
+
+            // The names above are the ones that the control's code reads.
+            Assert.Subset(Literals, new HashSet<string> { "operation", "clear", "addItems", "updateItems", "setViewMode", "selectItem", "removeItems", "setProperty", "setOrdering", "items", "selection", "id", "title", "description", "imageId", "mode", "Tiled", "ids", "ShowTitles", "idPermutation" });
         }
 
         [Fact]
@@ -96,6 +96,19 @@ namespace Bloomberg.GtkComponentBrowser.Tests
                 Assert.Equal(kind, received.selector);
                 Assert.Equal(42, received.selection.field("id").asInt());
             }
+            Assert.Subset(Literals, new HashSet<string> { "talkback", "itemSelected", "itemActivated", "id" });
+        }
+
+        private static HashSet<string> ReadLiterals()
+        {
+            using PEReader pe = new PEReader(File.OpenRead(ControlPath));
+            MetadataReader metadata = pe.GetMetadataReader();
+            HashSet<string> literals = new HashSet<string>();
+            for (UserStringHandle h = MetadataTokens.UserStringHandle(1); !h.IsNil; h = metadata.GetNextHandle(h))
+            {
+                literals.Add(metadata.GetUserString(h));
+            }
+            return literals;
         }
 
         /// <summary>Decodes an operation as SCCoverFlow.OnSchemaMessage decodes an XML message.</summary>
