@@ -107,7 +107,7 @@ namespace Bloomberg.SmartClient.ClientServices
     {
         public const string FolderVariable = "GTKCATALOG_IMAGE_FOLDER";
 
-        /// <summary>The image id of each request that has neither called back nor been cancelled.</summary>
+        /// <summary>The requests that have neither called back nor been cancelled.</summary>
         private static readonly List<Request> s_pending = new List<Request>();
 
         private sealed class Request
