@@ -34,19 +34,19 @@ namespace Bloomberg.YayControl
 
         internal void RaiseEnsureImageFast()
         {
-            EventHandler handler = this.OnEnsureImageFast;
-            if (handler != null)
-            {
-                handler(this, EventArgs.Empty);
-            }
+            ACatalogItem.Raise(this.OnEnsureImageFast, this);
         }
 
         internal void RaiseEnsureImage()
         {
-            EventHandler handler = this.OnEnsureImage;
+            ACatalogItem.Raise(this.OnEnsureImage, this);
+        }
+
+        internal static void Raise(EventHandler handler, object sender)
+        {
             if (handler != null)
             {
-                handler(this, EventArgs.Empty);
+                handler(sender, EventArgs.Empty);
             }
         }
     }
@@ -145,14 +145,14 @@ namespace Bloomberg.YayControl
             {
                 if (!this.m_quiet)
                 {
-                    this.Raise(this.SelectedItemChanged);
+                    ACatalogItem.Raise(this.SelectedItemChanged, this);
                 }
             };
             this.m_list.PreviewKeyDown += (sender, e) =>
             {
                 if (e.Key == Key.Enter)
                 {
-                    this.Raise(this.SelectedItemExecuted);
+                    ACatalogItem.Raise(this.SelectedItemExecuted, this);
                 }
             };
             this.Content = this.m_list;
@@ -195,7 +195,7 @@ namespace Bloomberg.YayControl
         public ACatalogItem MakeItem(int id)
         {
             YayItem item = new YayItem(id);
-            item.View.MouseDoubleClick += (sender, e) => this.Raise(this.SelectedItemExecuted);
+            item.View.MouseDoubleClick += (sender, e) => ACatalogItem.Raise(this.SelectedItemExecuted, this);
             return item;
         }
 
@@ -371,14 +371,6 @@ namespace Bloomberg.YayControl
             finally
             {
                 this.m_quiet = false;
-            }
-        }
-
-        private void Raise(EventHandler handler)
-        {
-            if (handler != null)
-            {
-                handler(this, EventArgs.Empty);
             }
         }
     }
