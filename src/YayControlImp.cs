@@ -335,10 +335,11 @@ namespace Bloomberg.GtkComponentBrowser
                     try
                     {
                         this._outstanding_requests.Add(imageId);
-                        // The completion callback only removes the id from the outstanding set. It
-                        // restarts prefetching only when the set was full, which resumes a run
-                        // that stopped at the cap below.
-                        Bloomberg.SmartClient.ClientServices.ImageSource.GetImageById(imageId, imageId, (uint unused1, object unused2, Bloomberg.SmartClient.ClientServices.GetImageByIdResult result) => {
+                        // The completion callback may run off the UI thread, so its work is
+                        // marshalled back to the dispatcher. It only removes the id from the
+                        // outstanding set, and restarts prefetching only when the set was full,
+                        // which resumes a run that stopped at the cap below.
+                        Bloomberg.SmartClient.ClientServices.ImageSource.GetImageById(imageId, imageId, (uint unused1, object unused2, Bloomberg.SmartClient.ClientServices.GetImageByIdResult result) => this.m_control.Dispatcher.BeginInvoke(new System.Action(() => {
                             if (this._outstanding_requests.Count >= MAX_OUTSTANDING_REQUESTS)
                             {
                                 this._outstanding_requests.Remove(imageId);
@@ -346,7 +347,7 @@ namespace Bloomberg.GtkComponentBrowser
                                 return;
                             }
                             this._outstanding_requests.Remove(imageId);
-                        });
+                        })));
                     }
                     catch (Exception)
                     {
