@@ -351,7 +351,8 @@ namespace Bloomberg.GtkComponentBrowser
                     }
                     catch (Exception)
                     {
-                        // Ignore
+                        // The request did not start, so it is not outstanding.
+                        this._outstanding_requests.Remove(imageId);
                     }
                     
                     // At 100 outstanding requests no new pass is scheduled, and prefetching
