@@ -46,9 +46,8 @@ namespace Bloomberg.GtkComponentBrowser
         }
         
         /// <summary>
-        /// Operations are decoded here and then applied later on this control's dispatcher. With
-        /// any encoding other than XML or BER, an undecoded aggregate is applied. Any other schema
-        /// name throws.
+        /// Operations are decoded here and then applied later on this control's dispatcher. Any
+        /// encoding other than XML or BER, and any other schema name, throws.
         /// </summary>
         private void OnSchemaMessage(string schemaName, Version version, MessageEncoding encoding, byte[] data)
         {
@@ -64,6 +63,10 @@ namespace Bloomberg.GtkComponentBrowser
                     else if (encoding == MessageEncoding.BER)
                     {
                         agg.BerDecode(data);
+                    }
+                    else
+                    {
+                        throw new Exception("Invalid encoding: '" + encoding + "'");
                     }
 
                     InvokeOnSelf(() => this.m_yayImp.HandleCatalogOperation(agg));
