@@ -54,6 +54,12 @@ namespace Bloomberg.GtkComponentBrowser
         private System.Collections.Generic.HashSet<uint> _outstanding_requests = new System.Collections.Generic.HashSet<uint>();
 
         /// <summary>
+        /// Image ids that prefetching has yet to examine, in the order their items were added. All
+        /// operations share it, so only one prefetch pass runs at a time.
+        /// </summary>
+        private System.Collections.Generic.List<uint> _prefetch_ids = new System.Collections.Generic.List<uint>();
+
+        /// <summary>
         /// Maps item id to image id for items waiting to load an image. A later entry for the same
         /// item overwrites the earlier one. Only the entry that makes the count 1 schedules
         /// LoadQueuedImages, so there is at most one pending load pass at a time.
@@ -175,6 +181,7 @@ namespace Bloomberg.GtkComponentBrowser
                             Bloomberg.SmartClient.ClientServices.ImageSource.Cancel(requestId);
                         }
                         this._outstanding_requests.Clear();
+                        this._prefetch_ids.Clear();
                     }
                     break;
                 case "addItems":
@@ -209,9 +216,13 @@ namespace Bloomberg.GtkComponentBrowser
                         this.m_control.SelectFirstItemNoEvent();
                     }
 
-                    // Replaces any previous prefetch handle without aborting it, so an earlier
-                    // pass can keep running alongside this one.
-                    this.m_bgImgOp = this.m_control.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.ApplicationIdle, new System.Action(() => PrefetchImages(imageIds)));
+                    // The ids go to the pass that is still running, if any, so "clear" stops all
+                    // prefetching; a new pass starts only when none runs.
+                    this._prefetch_ids.AddRange(imageIds);
+                    if (this.m_bgImgOp == null)
+                    {
+                        this.m_bgImgOp = this.m_control.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.ApplicationIdle, new System.Action(() => PrefetchImages(this._prefetch_ids)));
+                    }
                     break;
                 }
                 case "updateItems":
@@ -253,7 +264,11 @@ namespace Bloomberg.GtkComponentBrowser
                         this.m_control.SelectFirstItemNoEvent();
                     }
 
-                    this.m_bgImgOp = this.m_control.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.ApplicationIdle, new System.Action(() => PrefetchImages(imageIds)));
+                    this._prefetch_ids.AddRange(imageIds);
+                    if (this.m_bgImgOp == null)
+                    {
+                        this.m_bgImgOp = this.m_control.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.ApplicationIdle, new System.Action(() => PrefetchImages(this._prefetch_ids)));
+                    }
                     break;
                 }
                 case "setViewMode":
