@@ -420,7 +420,7 @@ namespace Bloomberg.GtkComponentBrowser
                     i.OnEnsureImageFast -= ensureImageFastHandler;
                     
                     // check the cache, and if the image exists, load it eagerly and remove
-                    // ourselves from
+                    // the slow handler
                     string cachedPath = this.GetCachedPath(imageId);
                     if (!String.IsNullOrEmpty(cachedPath))
                     {
